@@ -118,27 +118,20 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public void SimulatorQuits_DropsWhatWasReadAndReconnects()
+    public void SimulatorQuits_PrintsNotConnectedAtOnceAndReconnects()
     {
         Simulate();
-        using var bridge = new SimConnectService();
-        using var window = new HiddenMessageWindow(bridge);
-        var disconnected = 0;
-        bridge.Disconnected += () => disconnected++;
-        Assert.True(bridge.TryConnect(window.Handle));
-        Tick(bridge);
-        Tick(bridge);
-        Assert.Equal(318d, bridge.LatestSample!.FuelLb);
-
-        File.Delete(Simvars);
-        Tick(bridge);
-        Assert.Equal((1, false, (TelemetrySample?)null), (disconnected, bridge.IsConnected, bridge.LatestSample));
-        Assert.False(bridge.TryConnect(window.Handle));
-
-        Simulate("TITLE=Piper Cub");
-        Assert.True(bridge.TryConnect(window.Handle));
-        Tick(bridge);
-        Assert.Equal(("Piper Cub", (double?)null), (bridge.LatestSample!.AircraftTitle, bridge.LatestSample.FuelLb));
+        RunProgram(program =>
+        {
+            ConnectedLine(program);
+            File.Delete(Simvars);
+            var sinceLastLine = Stopwatch.StartNew();
+            while (NextLine(program) != "{\"connected\":false}")
+                sinceLastLine.Restart();
+            Assert.True(sinceLastLine.ElapsedMilliseconds < 500, "the quit waited for the next tick");
+            Simulate("TITLE=Piper Cub");
+            Assert.Contains("\"aircraftTitle\":\"Piper Cub\"", ConnectedLine(program));
+        });
     }
 
     // The sample simulator of stubs/SimConnect; a change "NAME=value" sets a variable, "NAME" alone removes it.
@@ -161,15 +154,14 @@ public sealed class BridgeTests : IDisposable
         using var bridge = new SimConnectService();
         using var window = new HiddenMessageWindow(bridge);
         Assert.True(bridge.TryConnect(window.Handle));
-        Tick(bridge);
-        Tick(bridge);
-        return bridge.LatestSample!;
-    }
+        // Two ticks, as the groups' answers come after the telemetry that builds the sample.
+        for (var tick = 0; tick < 2; tick++)
+        {
+            bridge.RequestUpdate();
+            Application.DoEvents();
+        }
 
-    private static void Tick(SimConnectService bridge)
-    {
-        bridge.RequestUpdate();
-        Application.DoEvents();
+        return bridge.LatestSample!;
     }
 
     // The built program, started as the README says.
