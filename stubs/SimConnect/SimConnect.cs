@@ -31,6 +31,7 @@ public class SimConnect : IDisposable
 
     private readonly string _path = Environment.GetEnvironmentVariable("SIMCONNECT_SIMVARS") ?? "";
     private readonly IntPtr _window;
+    private readonly Dictionary<string, string> _variablesAtConnect;
     private readonly object _userMessage;
     private readonly Dictionary<Enum, List<(string Name, SIMCONNECT_DATATYPE Type)>> _definitions = [];
     private readonly Dictionary<Enum, Type> _structs = [];
@@ -47,13 +48,14 @@ public class SimConnect : IDisposable
         if (!File.Exists(_path))
             throw new COMException("No simulator is running.");
 
+        _variablesAtConnect = ReadVariables();
         _window = window;
         _userMessage = Enum.ToObject(PostMessage.GetParameters()[1].ParameterType, userMessage);
     }
 
     public void AddToDataDefinition(Enum definition, string name, string? unit, SIMCONNECT_DATATYPE type, float epsilon, uint datumId)
     {
-        if (!ReadVariables().ContainsKey(name))
+        if (!_variablesAtConnect.ContainsKey(name))
             throw new COMException($"The simulator has no variable {name}.");
 
         if (!_definitions.TryGetValue(definition, out var data))
