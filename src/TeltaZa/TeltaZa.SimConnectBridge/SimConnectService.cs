@@ -457,7 +457,7 @@ public class SimConnectService : IDisposable
     {
         try
         {
-            switch ((Request)(int)data.dwRequestID)
+            switch ((Request)data.dwRequestID)
             {
                 case Request.Config:
                     _config = (ConfigStruct)data.dwData[0];
