@@ -113,7 +113,7 @@ public class SimConnectService : IDisposable
     }
 
     // One-number readings fetched every third tick and kept for 30 s.
-    private const int ProbeFresh30SecondsMilliseconds = 30000;
+    private const int ProbeFreshMilliseconds = 30000;
 
     private sealed record Probe(string Key, string Name, string Unit, int Digits,
         ProbeKind Kind = ProbeKind.Number, int Engine = 0);
@@ -399,7 +399,7 @@ public class SimConnectService : IDisposable
         for (var i = 0; i < Probes.Length; i++)
         {
             var probe = Probes[i];
-            if (!_probeRegistered[i] || _probeSeenAt[i] == 0 || now - _probeSeenAt[i] > ProbeFresh30SecondsMilliseconds)
+            if (!_probeRegistered[i] || _probeSeenAt[i] == 0 || now - _probeSeenAt[i] > ProbeFreshMilliseconds)
                 continue;
             if (extra.ContainsKey(probe.Key))
                 continue;
