@@ -453,7 +453,7 @@ public class SimConnectService : IDisposable
     }
 
     // Returns false for an unknown request id.
-    private bool TryStoreExtra(SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
+    private bool TryStoreGroup(SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
         try
         {
@@ -609,7 +609,7 @@ public class SimConnectService : IDisposable
 
     private void OnRecvSimobjectDataBytype(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
-        if (TryStoreProbe(data) || TryStoreExtra(data))
+        if (TryStoreProbe(data) || TryStoreGroup(data))
             return;
 
         if (data.dwRequestID == (uint)Request.Extra)
