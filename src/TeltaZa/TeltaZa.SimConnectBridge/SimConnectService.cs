@@ -132,7 +132,7 @@ public class SimConnectService : IDisposable
         Add("ail", "AILERON POSITION", "percent", 0);
         Add("elev", "ELEVATOR POSITION", "percent", 0);
         Add("rud", "RUDDER POSITION", "percent", 0);
-        // Tidy-up.
+        // Aircraft systems.
         Add("gearp", "GEAR TOTAL PCT EXTENDED", "percent", 0);
         Add("flpl", "TRAILING EDGE FLAPS LEFT PERCENT", "percent", 0);
         Add("pbi", "BRAKE PARKING INDICATOR", "bool", 0, ProbeKind.Switch);
